@@ -750,4 +750,40 @@ namespace ItemStandMenu
         }
     }
 
+    [HarmonyPatch(typeof(ByUsagePieceList), nameof(ByUsagePieceList.UpdateAvailableTags))]
+    [HarmonyPriority(Priority.Last)]
+    internal static class StandTabAvailability
+    {
+        private static void Postfix(ByUsagePieceList __instance, PieceTable pieceTable)
+        {
+            ItemStandUsageTab.Updated(__instance, pieceTable);
+        }
+    }
+
+    [HarmonyPatch(typeof(ByUsagePieceList), nameof(ByUsagePieceList.GetAvailablePiecesWithTag))]
+    [HarmonyPriority(Priority.Last)]
+    internal static class BuildMenuFilter
+    {
+        private static void Postfix(ByUsagePieceList __instance, int tagId,
+            PieceTable pieceTable, IList<Piece> resultOut)
+        {
+            ProgressiveBuildMenu.Filter(__instance, pieceTable, tagId, resultOut);
+        }
+    }
+
+    [HarmonyPatch(typeof(BuildUi), nameof(BuildUi.OpenBuildMenu))]
+    internal static class BuildMenuScrollSetup
+    {
+        private static void Postfix(BuildUi __instance) => ProgressiveBuildMenu.Attach(__instance);
+    }
+
+    [HarmonyPatch(typeof(BuildUi), nameof(BuildUi.UpdateSearch))]
+    internal static class BuildMenuSearchRefresh
+    {
+        private static bool Prefix(BuildUi __instance, string term)
+        {
+            // Returning false skips the game's own search handling.
+            return ProgressiveBuildMenu.SearchChanged(__instance, term);
+        }
+    }
 }

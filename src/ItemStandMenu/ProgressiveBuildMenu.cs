@@ -428,6 +428,8 @@ namespace ItemStandMenu
                 if (piece && piece.gameObject.name.StartsWith("ItemStandMenu_Proxy", StringComparison.Ordinal))
                     results.RemoveAt(i);
             }
+            // While the SeneaL menu collects or counts, it gets every choice instead of the tab's.
+            if (CompatibilityManager.TryAppendExternalChoices(table, tagId, usage, results)) return;
             Plugin.Instance?.AppendChoices(table, tagId, usage, results);
         }
     }

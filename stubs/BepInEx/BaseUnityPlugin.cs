@@ -1,0 +1,45 @@
+// Stand-in for BepInEx: the plug-in base class and the plug-in attributes.
+using System;
+using UnityEngine;
+
+namespace BepInEx
+{
+    /// <summary>A plug-in is a component of the persistent manager object.</summary>
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public string Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public enum DependencyFlags
+        {
+            HardDependency = 1,
+            SoftDependency = 2
+        }
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+    }
+}
