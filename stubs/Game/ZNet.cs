@@ -7,6 +7,18 @@ using UnityEngine;
 public class ZDO
 {
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private long m_owner = ZNetView.LocalPeer;
+
+    /// <summary>Hands the object to another peer (a new ZDO belongs to the local one).</summary>
+    public void SetOwner(long uid)
+    {
+        m_owner = uid;
+    }
+
+    public bool IsOwner()
+    {
+        return m_owner == ZNetView.LocalPeer;
+    }
 
     public void Set(int hash, int value)
     {
@@ -56,7 +68,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>Set while ghosts and templates are made: views that wake meanwhile get no ZDO.</summary>
     public static bool m_forceDisableInit;
     public static long Everybody = 0L;
-    private const long LocalPeer = 1L;
+    internal const long LocalPeer = 1L;
 
     private ZDO m_zdo;
     private Dictionary<int, Action<long, object[]>> m_functions;
@@ -73,10 +85,10 @@ public class ZNetView : MonoBehaviour
         return m_zdo != null;
     }
 
-    /// <summary>The one local peer owns every valid object.</summary>
+    /// <summary>Whether the local peer owns the object's ZDO.</summary>
     public bool IsOwner()
     {
-        return IsValid();
+        return IsValid() && m_zdo.IsOwner();
     }
 
     public ZDO GetZDO()
