@@ -1,16 +1,20 @@
 // Stand-in for the optional SeneaL UI mod: a build menu view that lists the current tag's pieces in its own slots.
 using System.Collections.Generic;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 
 namespace SeneaLUI
 {
-    [BepInPlugin("seneaL.valheim.ui", "SeneaL UI", "1.0.0")]
+    [BepInPlugin(Guid, "SeneaL UI", "1.0.0")]
     public class SeneaLUIPlugin : BaseUnityPlugin
     {
+        public const string Guid = "seneaL.valheim.ui";
+
         private void Awake()
         {
+            new Harmony(Guid).CreateClassProcessor(typeof(Hud.BuildMenuView.TakeOver)).Patch();
             var root = new GameObject("SeneaLUI_BuildMenu");
             DontDestroyOnLoad(root);
             root.AddComponent<Hud.BuildMenuView>();
@@ -38,6 +42,8 @@ namespace SeneaLUI.Hud
         private readonly List<Piece> _pieces = new List<Piece>();
         private List<Cell2> _cells = new List<Cell2>();
         private readonly List<Components.Slot> _slots = new List<Components.Slot>();
+        /// <summary>How many pieces each tab of the by-usage list shows, by tag id (the mod's tab headers).</summary>
+        private readonly Dictionary<int, int> _tagCounts = new Dictionary<int, int>();
 
         private class Cell2
         {
@@ -95,6 +101,28 @@ namespace SeneaLUI.Hud
             for (int i = _pieces.Count; i < _slots.Count; i++)
             {
                 _slots[i].Root.gameObject.SetActive(false);
+            }
+        }
+
+        /// <summary>Takes over the game's build menu: each time it refreshes its buttons, the view shows the same tab.</summary>
+        [HarmonyPatch(typeof(BuildUi), "UpdatePieceButtons")]
+        internal static class TakeOver
+        {
+            private static void Postfix(BuildUi __instance)
+            {
+                if (!_instance)
+                {
+                    return;
+                }
+                _instance.Collect(__instance);
+                _instance._tagCounts.Clear();
+                ByUsagePieceList tabs = __instance.m_byUsagePieceList;
+                for (int i = 0; i < tabs.TagCount; i++)
+                {
+                    int tagId = tabs.GetTagIdByIndex(i);
+                    _instance._tagCounts[tagId] = _instance.CountTag(__instance, tagId);
+                }
+                _instance.Virtualize(__instance, Player.m_localPlayer);
             }
         }
 

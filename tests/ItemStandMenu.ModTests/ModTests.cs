@@ -1,0 +1,162 @@
+// Jobs 11, 12 and 13: the optional SeneaL UI, Sailing and ItemStandAllItems mods, loaded as the
+// example loads them with --mods; then the failure paths of the SeneaL hooks and the provider.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using ItemStandMenu;
+using Jotunn.Managers;
+using SeneaLUI.Hud;
+using UnityEngine;
+using UnityEngine.UI;
+
+public class ModTests
+{
+    private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    private static object Get(object target, string name)
+    {
+        return target.GetType().GetField(name, Any).GetValue(target);
+    }
+
+    private static BuildMenuView View => (BuildMenuView)typeof(BuildMenuView).GetField("_instance", Any).GetValue(null);
+
+    /// <summary>The SeneaL menu's visible slots: the piece each shows and its icon.</summary>
+    private static List<(Piece Piece, Image Icon)> Slots()
+    {
+        return ((IList)Get(View, "_cells")).Cast<object>()
+            .Select(c => ((Piece)Get(c, "Piece"), (Image)Get(Get(c, "Slot"), "_icon"))).ToList();
+    }
+
+    private static int StandTabCount()
+    {
+        return ((Dictionary<int, int>)Get(View, "_tagCounts"))[World.Menu.m_currentTagId];
+    }
+
+    [Fact]
+    public void SeneaLMenuShowsEveryChoiceWithBadgesAndForgetsThemOnARebuild()
+    {
+        using var host = new ModHost("Wood", "SwordIron:OneHandedWeapon");
+        ModHost.OpenTab();
+        var slots = Slots();
+        Assert.Equal(new[]
+        {
+            "FineWood (Horizontal)", "FineWood (Vertical)", "Hammer (Horizontal)", "Hammer (Vertical)",
+            "SwordIron (Horizontal)", "SwordIron (Vertical)", "Wood (Horizontal)", "Wood (Vertical)"
+        }, slots.Select(s => s.Piece.m_name));
+        Assert.Equal(8, StandTabCount());
+        Assert.All(slots, s => Assert.Equal(s.Piece.m_icon.name + (s.Piece.m_name.EndsWith("(Horizontal)") ? "_H" : "_V"), s.Icon.sprite.name));
+
+        World.AddItem("Stone");
+        Jotunn.Main.OnGameDataLoaded();
+        Assert.All(slots, s => Assert.False(s.Piece));
+        ModHost.OpenTab();
+        Assert.Equal(10, Slots().Count);
+        Assert.Contains(Slots(), s => s.Piece.m_name == "Stone (Vertical)" && s.Icon.sprite.name == "Stone_icon_V");
+    }
+
+    [Fact]
+    public void SailingRaisesPlacedStandsButNotTheProxiesOrTheirGhost()
+    {
+        using var host = new ModHost("Wood");
+        Player player = Player.m_localPlayer;
+        PieceTable table = PieceManager.Instance.GetPieceTable("Hammer");
+        Assert.All(table.m_pieces.Where(p => p.name.StartsWith(Plugin.PiecePrefix)), p => Assert.Equal(100f, p.GetComponent<WearNTear>().m_health));
+
+        Piece stand = table.m_pieces.First(p => p.name == "itemstand").GetComponent<Piece>();
+        Assert.True(player.SetSelectedPiece(stand));
+        player.PlacePiece(stand, Vector3.zero, Quaternion.identity, false);
+        ModHost.OpenTab();
+        World.ShownButtons().First(b => b.Piece.m_name == "Wood (Vertical)").OnClick();
+        var ghost = (GameObject)Get(player, "m_placementGhost");
+        Assert.Equal(100f, ghost.GetComponent<WearNTear>().m_health);
+        player.PlacePiece(player.GetSelectedPiece(), Vector3.one, Quaternion.identity, false);
+
+        var placed = WearNTear.GetAllInstances().Where(w => w.name == "itemstand(Clone)").ToList();
+        Assert.Equal(2, placed.Count);
+        Assert.All(placed, w => Assert.Equal(100f * Sailing.Sailing.HealthFactor, w.m_health));
+    }
+
+    [Fact]
+    public void AnItemWithoutAnAttachModelTakesTheModsModelOntoTheStand()
+    {
+        using var host = new ModHost("Wood");
+        // Two hidden meshes in two branches: the plug-in cannot choose one, the mod takes the first.
+        GameObject lantern = World.AddItem("Lantern", model: false);
+        GameObject model = lantern.transform.Find("model").gameObject;
+        Object.Instantiate(model, lantern.transform).SetActive(false);
+        model.SetActive(false);
+        Jotunn.Main.OnGameDataLoaded();
+        Player player = Player.m_localPlayer;
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Lantern"), 1);
+        Assert.Contains("Lantern (Vertical)", ModHost.OpenTab());
+
+        World.ShownButtons().First(b => b.Piece.m_name == "Lantern (Vertical)").OnClick();
+        player.PlacePiece(player.GetSelectedPiece(), Vector3.zero, Quaternion.identity, false);
+        Host.RunFrame();
+        ItemStand stand = Resources.FindObjectsOfTypeAll<ItemStand>().Single(s => s.name == "itemstand(Clone)");
+        Assert.Equal("Lantern".GetStableHashCode(), stand.GetAttachedItem());
+        var visual = (GameObject)Get(stand, "m_visualItem");
+        Assert.Single(visual.GetComponentsInChildren<Renderer>(true), r => r.gameObject.activeInHierarchy);
+        Assert.Equal(0, player.GetInventory().CountItems("Lantern"));
+        Assert.Empty(host.Warnings);
+    }
+
+    [Fact]
+    public void AProviderThatThrowsWarnsAndGivesNoModel()
+    {
+        using var host = new ModHost("Wood");
+        // The mod's provider throws for an object that is no item; no menu path hands it one.
+        Assert.Null(Attachment.GetPrefab(new GameObject("Lamp")));
+        Assert.True(host.Warned("Lamp / model: Attachment provider failed."));
+    }
+
+    /// <summary>A SeneaL build menu of another version, whose CountTag takes no tag id.</summary>
+    private sealed class OtherBuildMenuView
+    {
+        internal static object _instance = null;
+        internal bool _applied = false;
+        internal void Collect(BuildUi ui) { }
+        internal int CountTag(BuildUi ui) { return 0; }
+    }
+
+    private static bool FindOtherMenu(string name, ref System.Type __result)
+    {
+        if (name != "SeneaLUI.Hud.BuildMenuView") return true;
+        __result = typeof(OtherBuildMenuView);
+        return false;
+    }
+
+    [Fact]
+    public void SeneaLMenuThatCannotBeHookedLeavesTheNativeTab()
+    {
+        // The plug-in finds the menu by name only, so the lookup is pointed at the other version.
+        var redirect = new Harmony("t8.other-seneal");
+        redirect.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), new[] { typeof(string) }),
+            prefix: new HarmonyMethod(typeof(ModTests), nameof(FindOtherMenu)));
+        ModHost host;
+        try
+        {
+            host = new ModHost("Wood");
+        }
+        finally
+        {
+            redirect.UnpatchAll(redirect.Id);
+        }
+        using (host)
+        {
+            Assert.Single(host.Warnings, w => w.Contains("SeneaL UI compatibility unavailable: build menu signature changed."));
+            Assert.Equal(6, ModHost.OpenTab().Count);
+            // Unhooked, the mod's menu gets the native tab's loaded piece, without a badge.
+            Assert.Equal("FineWood_icon", Assert.Single(Slots()).Icon.sprite.name);
+
+            // Hooks that fail half-way (here: no plug-in left to subscribe) are all taken off again.
+            Object.Destroy(Plugin.Instance);
+            var harmony = new Harmony("t8.seneal");
+            ItemStandMenu.SeneaLUI.TryInstall(harmony);
+            Assert.True(host.Warned("SeneaL UI compatibility failed"));
+            Assert.Empty(harmony.GetPatchedMethods());
+        }
+    }
+}
