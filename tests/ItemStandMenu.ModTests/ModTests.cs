@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using ItemStandMenu;
 using Jotunn.Managers;
@@ -13,6 +14,13 @@ using UnityEngine.UI;
 
 public class ModTests
 {
+    /// <summary>The optional mods load before the plug-in, as the example loads them with --mods.</summary>
+    [ModuleInitializer]
+    internal static void LoadModsFirst()
+    {
+        Loaded.Plugins = new[] { Assembly.Load("Mods"), typeof(Plugin).Assembly };
+    }
+
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
     private static object Get(object target, string name)
@@ -37,8 +45,8 @@ public class ModTests
     [Fact]
     public void SeneaLMenuShowsEveryChoiceWithBadgesAndForgetsThemOnARebuild()
     {
-        using var host = new ModHost("Wood", "SwordIron:OneHandedWeapon");
-        ModHost.OpenTab();
+        using var host = new Loaded("Wood", "SwordIron:OneHandedWeapon");
+        Loaded.OpenTab();
         var slots = Slots();
         Assert.Equal(new[]
         {
@@ -51,7 +59,7 @@ public class ModTests
         World.AddItem("Stone");
         Jotunn.Main.OnGameDataLoaded();
         Assert.All(slots, s => Assert.False(s.Piece));
-        ModHost.OpenTab();
+        Loaded.OpenTab();
         Assert.Equal(10, Slots().Count);
         Assert.Contains(Slots(), s => s.Piece.m_name == "Stone (Vertical)" && s.Icon.sprite.name == "Stone_icon_V");
     }
@@ -59,7 +67,7 @@ public class ModTests
     [Fact]
     public void SailingRaisesPlacedStandsButNotTheProxiesOrTheirGhost()
     {
-        using var host = new ModHost("Wood");
+        using var host = new Loaded("Wood");
         Player player = Player.m_localPlayer;
         PieceTable table = PieceManager.Instance.GetPieceTable("Hammer");
         Assert.All(table.m_pieces.Where(p => p.name.StartsWith(Plugin.PiecePrefix)), p => Assert.Equal(100f, p.GetComponent<WearNTear>().m_health));
@@ -67,7 +75,7 @@ public class ModTests
         Piece stand = table.m_pieces.First(p => p.name == "itemstand").GetComponent<Piece>();
         Assert.True(player.SetSelectedPiece(stand));
         player.PlacePiece(stand, Vector3.zero, Quaternion.identity, false);
-        ModHost.OpenTab();
+        Loaded.OpenTab();
         World.ShownButtons().First(b => b.Piece.m_name == "Wood (Vertical)").OnClick();
         var ghost = (GameObject)Get(player, "m_placementGhost");
         Assert.Equal(100f, ghost.GetComponent<WearNTear>().m_health);
@@ -81,7 +89,7 @@ public class ModTests
     [Fact]
     public void AnItemWithoutAnAttachModelTakesTheModsModelOntoTheStand()
     {
-        using var host = new ModHost("Wood");
+        using var host = new Loaded("Wood");
         // Two hidden meshes in two branches: the plug-in cannot choose one, the mod takes the first.
         GameObject lantern = World.AddItem("Lantern", model: false);
         GameObject model = lantern.transform.Find("model").gameObject;
@@ -90,7 +98,7 @@ public class ModTests
         Jotunn.Main.OnGameDataLoaded();
         Player player = Player.m_localPlayer;
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Lantern"), 1);
-        Assert.Contains("Lantern (Vertical)", ModHost.OpenTab());
+        Assert.Contains("Lantern (Vertical)", Loaded.OpenTab());
 
         World.ShownButtons().First(b => b.Piece.m_name == "Lantern (Vertical)").OnClick();
         player.PlacePiece(player.GetSelectedPiece(), Vector3.zero, Quaternion.identity, false);
@@ -106,7 +114,7 @@ public class ModTests
     [Fact]
     public void AProviderThatThrowsWarnsAndGivesNoModel()
     {
-        using var host = new ModHost("Wood");
+        using var host = new Loaded("Wood");
         // The mod's provider throws for an object that is no item; no menu path hands it one.
         Assert.Null(Attachment.GetPrefab(new GameObject("Lamp")));
         Assert.True(host.Warned("Lamp / model: Attachment provider failed."));
@@ -135,10 +143,10 @@ public class ModTests
         var redirect = new Harmony("t8.other-seneal");
         redirect.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), new[] { typeof(string) }),
             prefix: new HarmonyMethod(typeof(ModTests), nameof(FindOtherMenu)));
-        ModHost host;
+        Loaded host;
         try
         {
-            host = new ModHost("Wood");
+            host = new Loaded("Wood");
         }
         finally
         {
@@ -147,7 +155,7 @@ public class ModTests
         using (host)
         {
             Assert.Single(host.Warnings, w => w.Contains("SeneaL UI compatibility unavailable: build menu signature changed."));
-            Assert.Equal(6, ModHost.OpenTab().Count);
+            Assert.Equal(6, Loaded.OpenTab().Count);
             // Unhooked, the mod's menu gets the native tab's loaded piece, without a badge.
             Assert.Equal("FineWood_icon", Assert.Single(Slots()).Icon.sprite.name);
 

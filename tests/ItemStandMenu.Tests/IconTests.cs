@@ -52,7 +52,7 @@ public class IconTests
         World.AddItem("Wood", icon: Solid("Wood_icon", 4, 4, Blue));
         Object.Destroy(World.AddItem("Bare").GetComponent<ItemDrop>().m_itemData.GetIcon());
         Jotunn.Main.OnGameDataLoaded();
-        host.OpenTab();
+        Loaded.OpenTab();
 
         Color32[] h = ButtonPixels("Wood (Horizontal)"), v = ButtonPixels("Wood (Vertical)");
         foreach (Color32[] icon in new[] { h, v })
@@ -102,7 +102,7 @@ public class IconTests
         using (var host = new Loaded("Wood"))
         {
             SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
-            host.OpenTab();
+            Loaded.OpenTab();
             Assert.All(World.ShownButtons(), b => Assert.Same(b.Piece.m_icon, b.m_icon.sprite));
         }
 
@@ -114,7 +114,7 @@ public class IconTests
             rotated.packingRotation = SpritePackingRotation.Rotate180;
             World.AddItem("Amber", icon: rotated);
             Jotunn.Main.OnGameDataLoaded();
-            host.OpenTab();
+            Loaded.OpenTab();
             Assert.Same(rotated, Loaded.Button("Amber (Horizontal)").m_icon.sprite);
             Assert.Same(rotated, Loaded.Button("Amber (Vertical)").m_icon.sprite);
             Assert.Single(host.Warnings, w => w.Contains("Could not compose orientation icon"));
@@ -124,7 +124,7 @@ public class IconTests
         using (var host = new Loaded("Wood"))
         {
             World.Menu.m_pieceButtonPrefab.GetComponent<BuildUiPieceButton>().m_icon = null;
-            Assert.Equal(6, host.OpenTab().Count);
+            Assert.Equal(6, Loaded.OpenTab().Count);
             Assert.Single(host.Warnings, w => w.Contains("Could not display orientation labels"));
         }
     }
@@ -133,7 +133,7 @@ public class IconTests
     public void AReusedButtonReplacesItsOwnBadgeAndShowsAPlainIconAgain()
     {
         using var host = new Loaded("Wood");
-        host.OpenTab();
+        Loaded.OpenTab();
         BuildUiPieceButton button = Loaded.Button("Wood (Horizontal)");
         Sprite h = button.m_icon.sprite;
         Texture2D hTexture = h.texture;
@@ -165,7 +165,7 @@ public class IconTests
         Mesh kept = mesh.sharedMesh;
         mesh.sharedMesh = null;
         Jotunn.Main.OnGameDataLoaded();
-        host.OpenTab();
+        Loaded.OpenTab();
 
         Sprite rendered = Loaded.Button("Bare (Horizontal)").Piece.m_icon;
         Texture2D texture = rendered.texture;

@@ -26,7 +26,7 @@ public class LoadTests
         {
             "Amber (Horizontal)", "Amber (Vertical)", "bronze (Horizontal)", "bronze (Vertical)",
             "FineWood (Horizontal)", "FineWood (Vertical)", "Hammer (Horizontal)", "Hammer (Vertical)"
-        }, host.OpenTab());
+        }, Loaded.OpenTab());
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public class LoadTests
         Assert.NotEmpty(World.ShownButtons());
         Assert.DoesNotContain(World.ShownButtons(), b => b.Piece.name.StartsWith(Plugin.PiecePrefix));
         World.Menu.SelectPieceList(BuildUi.PieceList.Hammer);
-        Assert.Equal(6, host.OpenTab().Count);
+        Assert.Equal(6, Loaded.OpenTab().Count);
     }
 
     [Fact]
@@ -76,7 +76,7 @@ public class LoadTests
         ObjectDB.instance.m_items.Remove(loose);
         Jotunn.Main.OnGameDataLoaded();
 
-        var names = host.OpenTab().Where((n, i) => i % 2 == 0).ToList();
+        var names = Loaded.OpenTab().Where((n, i) => i % 2 == 0).ToList();
         Assert.Equal(new[] { "Amber stone (Horizontal)", "$item_unknown (Horizontal)", "FineWood (Horizontal)", "Hammer (Horizontal)", "Wood (Horizontal)" }, names);
         Assert.True(host.Warned("NoData / catalogue: Missing item data."));
         Assert.True(host.Warned("NoIcons / catalogue: Invalid item icon data."));

@@ -1,9 +1,12 @@
 // Test helper: a fresh stand-in world with the plug-in loaded as the example host loads it, the
-// warnings it logs, and the player's view of the Item Stands tab. Disposing unloads the plug-in.
+// warnings it logs, and the player's view of the Item Stands tab. Disposing unloads the plug-in and
+// takes every patch away, as a new process would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using ItemStandMenu;
 using UnityEngine;
 
@@ -14,6 +17,8 @@ internal sealed class Loaded : IDisposable
     internal const string StandTab = "$jotunn_cat_item_stands";
     internal readonly GameObject Manager;
     internal readonly List<string> Warnings = new List<string>();
+    /// <summary>What BepInEx finds in its plugins folder; the mod tests put the optional mods first.</summary>
+    internal static Assembly[] Plugins = { typeof(Plugin).Assembly };
 
     /// <summary>Items are "Name" or "Name:ItemType"; Jotunn reports them registered at once.</summary>
     internal Loaded(params string[] items)
@@ -26,14 +31,14 @@ internal sealed class Loaded : IDisposable
         }
         Application.logMessageReceived += OnLog;
         Manager = new GameObject("BepInEx_Manager");
-        Chainloader.Load(Manager, typeof(Plugin).Assembly);
+        Chainloader.Load(Manager, Plugins);
         Jotunn.Main.OnGameDataLoaded();
     }
 
     internal static Player Player => Player.m_localPlayer;
 
     /// <summary>Opens the Hammer menu on the Item Stands tab and returns the names it shows.</summary>
-    internal List<string> OpenTab(string search = null)
+    internal static List<string> OpenTab(string search = null)
     {
         World.OpenBuildMenu();
         Assert.True(World.SelectTab(StandTab));
@@ -65,5 +70,7 @@ internal sealed class Loaded : IDisposable
     {
         Application.logMessageReceived -= OnLog;
         if (Manager) UnityEngine.Object.Destroy(Manager);
+        foreach (string id in Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct().ToList())
+            new Harmony(id).UnpatchAll(id);
     }
 }

@@ -18,7 +18,7 @@ public class PlacementTests
     private static Loaded Choose(string choice, params string[] items)
     {
         var host = new Loaded(items);
-        host.OpenTab();
+        Loaded.OpenTab();
         Loaded.Button(choice).OnClick();
         return host;
     }
@@ -108,7 +108,7 @@ public class PlacementTests
     public void TheItemCountsOnTopOfTheStandsOwnNeedUnlessBuildingIsFree()
     {
         using var host = new Loaded("Wood");
-        host.OpenTab();
+        Loaded.OpenTab();
         Piece entry = Loaded.Button("FineWood (Vertical)").Piece;
         Loaded.Button("FineWood (Vertical)").OnClick();
         Piece proxy = Player.GetSelectedPiece();

@@ -45,7 +45,7 @@ public class ScrollTests : IDisposable
     public void ScrollingHalfWayShowsTheMiddleRows()
     {
         using var host = new Loaded(Items);
-        host.OpenTab();
+        Loaded.OpenTab();
         Scroll.verticalNormalizedPosition = 0.5f;
         // Content 3910 in a 400 view: travel 1755 is row 18; the ring starts a row above, at entry 85.
         AssertBound(85, 119, 5);
@@ -56,7 +56,7 @@ public class ScrollTests : IDisposable
     {
         using (var host = new Loaded(Items))
         {
-            host.OpenTab();
+            Loaded.OpenTab();
             // (500 - 20 + 5) / 95 gives 5 columns, 400 / 95 gives 5 rows: (5 + 2) * 5 = 35 buttons.
             AssertBound(0, 34, 5);
             Assert.Equal(20f + 41 * 95f - 5f, Content.sizeDelta.y);
@@ -65,7 +65,7 @@ public class ScrollTests : IDisposable
         }
         using (var host = new Loaded("Item000"))
         {
-            host.OpenTab();
+            Loaded.OpenTab();
             AssertBound(0, 5, 5);
             Assert.Equal(400f, Content.sizeDelta.y);
         }
@@ -75,7 +75,7 @@ public class ScrollTests : IDisposable
     public void ScrollingRebindsOnlyTheSlotsWhoseEntryChangedAndKeepsThePositionPerSearch()
     {
         using var host = new Loaded(Items);
-        host.OpenTab();
+        Loaded.OpenTab();
         List<BuildUiPieceButton> top = World.ShownButtons();
         // Binding sets the icon white, so grey marks the buttons left alone.
         foreach (BuildUiPieceButton button in top) button.m_icon.color = Color.gray;
@@ -102,7 +102,7 @@ public class ScrollTests : IDisposable
     public void AResizedViewRebuildsTheGridOnTheNextFrame()
     {
         using var host = new Loaded(Items);
-        host.OpenTab();
+        Loaded.OpenTab();
         Scroll.viewport.sizeDelta = new Vector2(295f, 200f);
         Host.RunFrame();
         // (295 - 20 + 5) / 95 gives 2 columns (a third needs 300), 200 / 95 gives 3 rows: 10 buttons over 102 rows.
@@ -125,7 +125,7 @@ public class ScrollTests : IDisposable
         Assert.Equal(new Vector2(500f, 400f), Content.sizeDelta);
 
         // The player learns a new piece while on the tab: the cached set is stale.
-        host.OpenTab();
+        Loaded.OpenTab();
         GameObject bench = new GameObject("piece_workbench");
         bench.AddComponent<Piece>().m_name = "$piece_workbench";
         Loaded.Player.m_buildPieces.m_pieces.Add(bench);

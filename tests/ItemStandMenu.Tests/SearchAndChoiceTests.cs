@@ -24,7 +24,7 @@ public class SearchAndChoiceTests
         using var host = new Loaded("AnIron", "Iron", "IronNails", "Wood");
         ModQuery.Register(World.AddItem("Hewer"), "IronWorks");
         Jotunn.Main.OnGameDataLoaded();
-        host.OpenTab();
+        Loaded.OpenTab();
         var scroll = World.Menu.m_pieceScrollRect;
         int buttons = World.Menu.m_pieceButtonsContainer.childCount;
         scroll.verticalNormalizedPosition = 0f;
@@ -56,7 +56,7 @@ public class SearchAndChoiceTests
     public void ClickingAnEntrySelectsItsProxyShowsTheItemAndClosesTheMenu()
     {
         using var host = new Loaded("Wood", "Stone");
-        host.OpenTab();
+        Loaded.OpenTab();
         Loaded.Button("Wood (Horizontal)").OnClick();
         Piece proxy = Loaded.Player.GetSelectedPiece();
         Assert.Equal(Plugin.PiecePrefix + "Horizontal", proxy.name);
@@ -68,7 +68,7 @@ public class SearchAndChoiceTests
         Assert.Equal(new[] { "FineWood x1", "Wood x1" }, Hud.instance.m_pieceInfoRequirements);
 
         GameObject ghost = Ghost;
-        host.OpenTab();
+        Loaded.OpenTab();
         Loaded.Button("Stone (Horizontal)").OnClick();
         Assert.Same(proxy, Loaded.Player.GetSelectedPiece());
         Assert.False(ghost);
@@ -79,12 +79,12 @@ public class SearchAndChoiceTests
     public void SettingButtonsUpAgainLeavesOneLanguageHandlerEach()
     {
         using var host = new Loaded("Wood");
-        host.OpenTab();
+        Loaded.OpenTab();
         World.SelectTab(null);
         World.Search("item");
         World.Search("stand");
         World.Search("");
-        host.OpenTab("wood");
+        Loaded.OpenTab("wood");
 
         var handlers = Localization.OnLanguageChange.GetInvocationList().Where(d => d.Target is BuildUiPieceButton b && b).ToList();
         Assert.NotEmpty(handlers);
@@ -136,7 +136,7 @@ public class SearchAndChoiceTests
         try
         {
             ZInput.TouchActive = true;
-            host.OpenTab();
+            Loaded.OpenTab();
             Loaded.Button("Wood (Vertical)").OnClick();
             Assert.Equal("Wood", Selected.ItemPrefabName);
             Assert.True(Hud.IsPieceSelectionVisible());
@@ -154,7 +154,7 @@ public class SearchAndChoiceTests
     public void CatalogueEntriesHoverAsAvailableWhereOtherPiecesKeepTheGamesAnswer()
     {
         using var host = new Loaded("Wood");
-        host.OpenTab();
+        Loaded.OpenTab();
         Loaded.Player.m_knownRecipes.Clear();
         Loaded.Player.UpdateAvailablePiecesList();
         Assert.True(Loaded.Button("Wood (Horizontal)").OnHover());
@@ -166,10 +166,10 @@ public class SearchAndChoiceTests
     public void AChoiceThatCannotBeMadeWarnsAndKeepsTheSelectionAndTheMenu()
     {
         using var host = new Loaded("Wood", "Stone", "Flint");
-        host.OpenTab();
+        Loaded.OpenTab();
         Loaded.Button("Wood (Vertical)").OnClick();
         Piece selected = Loaded.Player.GetSelectedPiece();
-        host.OpenTab();
+        Loaded.OpenTab();
 
         void AssertRefused(string button, string warning)
         {
