@@ -7,7 +7,7 @@ public static partial class World
     public static GameObject Prefabs { get; private set; }
 
     /// <summary>
-    /// Resets the engine and builds the world: FineWood, the itemstand (vertical) and itemstandh (horizontal)
+    /// Resets the engine and builds the world: FineWood, the itemstand (wall, upright plate) and itemstandh (floor, flat plate)
     /// prefabs, the Hammer with its piece table, the game's singletons, the local player and the build menu.
     /// </summary>
     public static void Create()
@@ -22,8 +22,8 @@ public static partial class World
 
         ItemDrop wood = AddItem("FineWood").GetComponent<ItemDrop>();
         PieceTable table = Child("_HammerPieceTable", Prefabs.transform).AddComponent<PieceTable>();
-        table.m_pieces.Add(Stand("itemstand", ItemStand.PieceOrientationType.Vertical, wood));
-        table.m_pieces.Add(Stand("itemstandh", ItemStand.PieceOrientationType.Horizontal, wood));
+        table.m_pieces.Add(Stand("itemstand", ItemStand.PieceOrientationType.Horizontal, wood));
+        table.m_pieces.Add(Stand("itemstandh", ItemStand.PieceOrientationType.Vertical, wood));
         ZNetScene.instance.m_nonNetViewPrefabs.Add(table.gameObject);
         AddItem("Hammer", ItemDrop.ItemData.ItemType.Tool).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
 
@@ -80,7 +80,8 @@ public static partial class World
         piece.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 1 } };
         stand.AddComponent<ZNetView>();
         stand.AddComponent<WearNTear>();
-        bool wall = orientation == ItemStand.PieceOrientationType.Vertical;
+        // The wall stand holds items out from its upright plate; the floor stand (Vertical) stands them on its flat one.
+        bool wall = orientation == ItemStand.PieceOrientationType.Horizontal;
         Box("plate", stand.transform, wall ? new Vector3(0f, 0f, 0.025f) : new Vector3(0f, 0.025f, 0f),
             wall ? new Vector3(0.5f, 0.5f, 0.05f) : new Vector3(0.5f, 0.05f, 0.5f));
         Transform attach = Child("attach", stand.transform).transform;
