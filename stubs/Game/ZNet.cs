@@ -30,11 +30,6 @@ public class ZDO
         m_values[hash] = value;
     }
 
-    public void Set(int hash, string value)
-    {
-        m_values[hash] = value;
-    }
-
     public int GetInt(int hash, int defaultValue = 0)
     {
         return m_values.TryGetValue(hash, out object value) && value is int result ? result : defaultValue;
@@ -44,21 +39,12 @@ public class ZDO
     {
         return m_values.TryGetValue(hash, out object value) && value is float result ? result : defaultValue;
     }
-
-    public string GetString(int hash, string defaultValue = "")
-    {
-        return m_values.TryGetValue(hash, out object value) && value is string result ? result : defaultValue;
-    }
 }
 
 /// <summary>The ZDO keys the game uses.</summary>
 public static class ZDOVars
 {
     public static readonly int s_item = "item".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
     public static readonly int s_health = "health".GetStableHashCode();
 }
 

@@ -21,8 +21,6 @@ namespace UnityEngine.Events
 
         public void RemoveListener(UnityAction<T0> call) => listeners.RemoveAll(l => l.Equals(call));
 
-        public void RemoveAllListeners() => listeners.Clear();
-
         public void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> call in listeners.ToArray())
