@@ -77,7 +77,7 @@ public class ModTests
         player.PlacePiece(stand, Vector3.zero, Quaternion.identity, false);
         Loaded.OpenTab();
         World.ShownButtons().First(b => b.Piece.m_name == "Wood (Vertical)").OnClick();
-        var ghost = (GameObject)Get(player, "m_placementGhost");
+        var ghost = Loaded.Ghost;
         Assert.Equal(100f, ghost.GetComponent<WearNTear>().m_health);
         player.PlacePiece(player.GetSelectedPiece(), Vector3.one, Quaternion.identity, false);
 

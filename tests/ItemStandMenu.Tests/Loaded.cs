@@ -37,6 +37,9 @@ internal sealed class Loaded : IDisposable
 
     internal static Player Player => Player.m_localPlayer;
 
+    /// <summary>The player's placement ghost, a private field of the game's.</summary>
+    internal static GameObject Ghost => (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Player);
+
     /// <summary>Opens the Hammer menu on the Item Stands tab and returns the names it shows.</summary>
     internal static List<string> OpenTab(string search = null)
     {

@@ -39,11 +39,9 @@ public class PlacementTests
         Object.Destroy(item.transform.Find("model").gameObject);
     }
 
-    private static GameObject Ghost() => (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Player);
-
     private static void SetupGhost() => AccessTools.Method(typeof(Player), "SetupPlacementGhost").Invoke(Player, null);
 
-    private static Transform[] Previews() => Ghost().GetComponentsInChildren<Transform>(true).Where(t => t.name == "ItemStand_ItemPreview").ToArray();
+    private static Transform[] Previews() => Loaded.Ghost.GetComponentsInChildren<Transform>(true).Where(t => t.name == "ItemStand_ItemPreview").ToArray();
 
     [Fact]
     public void TheChosenStandCostsItsMaterialsPlusTheItem()
@@ -72,7 +70,7 @@ public class PlacementTests
         });
         SetupGhost();
 
-        GameObject ghost = Ghost();
+        GameObject ghost = Loaded.Ghost;
         Transform preview = Assert.Single(Previews());
         Assert.Same(ghost.GetComponent<ItemStand>().m_attachOther, preview.parent);
         Assert.Equal(new Vector3(2f, 2f, 6f), preview.localScale);
@@ -155,7 +153,7 @@ public class PlacementTests
         GameObject sword = ObjectDB.instance.GetItemPrefab("SwordIron");
         ItemStand stand = Player.GetSelectedPiece().GetComponent<ItemStand>();
         var postfix = AccessTools.Method(typeof(PlacementGhost), "Postfix");
-        Assert.Null(Ghost().transform.Find("ItemStand_DirectionPreview"));
+        Assert.Null(Loaded.Ghost.transform.Find("ItemStand_DirectionPreview"));
         postfix.Invoke(null, new object[] { Player, null });
         Assert.Single(Previews());
 
@@ -186,7 +184,7 @@ public class PlacementTests
     public void OnlyTheStandOfThePendingNameIsCapturedAndThePendingRecordIsAlwaysCleared()
     {
         using var host = Choose("Wood (Horizontal)", "Wood");
-        GameObject ghost = Ghost();
+        GameObject ghost = Loaded.Ghost;
         Assert.DoesNotContain(WearNTear.GetAllInstances(), w => w.gameObject == ghost);
 
         ShortcutPiece shortcut = Player.GetSelectedPiece().GetComponent<ShortcutPiece>();

@@ -11,8 +11,6 @@ public class SearchAndChoiceTests
 {
     private static ShortcutPiece Selected => Loaded.Player.GetSelectedPiece().GetComponent<ShortcutPiece>();
 
-    private static GameObject Ghost => (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Loaded.Player);
-
     private static Mesh PreviewMesh(GameObject root)
     {
         return root.GetComponentsInChildren<Transform>(true).First(t => t.name == "ItemStand_ItemPreview").GetComponentInChildren<MeshFilter>(true).sharedMesh;
@@ -67,12 +65,12 @@ public class SearchAndChoiceTests
         Assert.Equal("Wood description", Hud.instance.m_pieceInfoDescription);
         Assert.Equal(new[] { "FineWood x1", "Wood x1" }, Hud.instance.m_pieceInfoRequirements);
 
-        GameObject ghost = Ghost;
+        GameObject ghost = Loaded.Ghost;
         Loaded.OpenTab();
         Loaded.Button("Stone (Horizontal)").OnClick();
         Assert.Same(proxy, Loaded.Player.GetSelectedPiece());
         Assert.False(ghost);
-        Assert.Same(World.Prefabs.transform.Find("Stone/attach").GetComponent<MeshFilter>().sharedMesh, PreviewMesh(Ghost));
+        Assert.Same(World.Prefabs.transform.Find("Stone/attach").GetComponent<MeshFilter>().sharedMesh, PreviewMesh(Loaded.Ghost));
     }
 
     [Fact]
