@@ -1,7 +1,6 @@
 // Jobs 3, 6 and 14: searching the Item Stands tab, choosing an entry from it, and button setup
 // leaving one language handler per button; then the rules they rest on.
 using System.Linq;
-using HarmonyLib;
 using ItemStandMenu;
 using Jotunn.Managers;
 using Jotunn.Utils;
