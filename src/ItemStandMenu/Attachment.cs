@@ -19,14 +19,14 @@ namespace ItemStandMenu
     internal static class Attachment
     {
         /// <summary>
-        /// Resolved once when the type initialises; while it is null, GetPrefab relies on the
-        /// game's lookup alone.
-        /// </summary>
-        private static readonly MethodInfo ExternalGetAttach = FindExternalProvider();
-        /// <summary>
         /// Holds the item|stage|reason keys already reported; only ResetWarnings clears it.
         /// </summary>
         private static readonly HashSet<string> Warnings = new HashSet<string>();
+        /// <summary>
+        /// Resolved once when the type initialises, after Warnings, which its warning needs; while
+        /// it is null, GetPrefab relies on the game's lookup alone.
+        /// </summary>
+        private static readonly MethodInfo ExternalGetAttach = FindExternalProvider();
 
         internal static void ResetWarnings()
         {

@@ -120,6 +120,53 @@ public class ModTests
         Assert.True(host.Warned("Lamp / model: Attachment provider failed."));
     }
 
+    /// <summary>An ItemStandAllItems of another version, whose Attacher has no GetAttach.</summary>
+    private static class OtherAttacher
+    {
+    }
+
+    /// <summary>The mod type that TypeByName answers with another version while a redirect is on.</summary>
+    private static (string Name, System.Type Type) otherVersion;
+
+    private static bool FindOtherVersion(string name, ref System.Type __result)
+    {
+        if (name != otherVersion.Name) return true;
+        __result = otherVersion.Type;
+        return false;
+    }
+
+    /// <summary>Points the plug-in's lookup of a mod type by name at another version.</summary>
+    private static Harmony Redirect(string name, System.Type type)
+    {
+        otherVersion = (name, type);
+        var redirect = new Harmony("t.other-version");
+        redirect.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), new[] { typeof(string) }),
+            prefix: new HarmonyMethod(typeof(ModTests), nameof(FindOtherVersion)));
+        return redirect;
+    }
+
+    [Fact]
+    public void AProviderWithoutItsLookupWarnsAndIsNotAsked()
+    {
+        using var host = new Loaded("Wood");
+        // The provider is looked up when Attachment first initialises, so a fresh copy of the
+        // plug-in's assembly is loaded while the lookup is pointed at the other version.
+        var fresh = new System.Runtime.Loader.AssemblyLoadContext("t12.fresh", true);
+        Harmony redirect = Redirect("ItemStandAllItems.Attacher", typeof(OtherAttacher));
+        try
+        {
+            MethodInfo getPrefab = fresh.LoadFromAssemblyPath(typeof(Plugin).Assembly.Location)
+                .GetType("ItemStandMenu.Attachment").GetMethod("GetPrefab", Any);
+            Assert.Null(getPrefab.Invoke(null, new object[] { new GameObject("Lamp") }));
+            Assert.True(host.Warned("ItemStandAllItems / compatibility: Attachment provider method unavailable."));
+        }
+        finally
+        {
+            redirect.UnpatchAll(redirect.Id);
+            fresh.Unload();
+        }
+    }
+
     /// <summary>A SeneaL build menu of another version, whose CountTag takes no tag id.</summary>
     private sealed class OtherBuildMenuView
     {
@@ -129,20 +176,10 @@ public class ModTests
         internal int CountTag(BuildUi ui) { return 0; }
     }
 
-    private static bool FindOtherMenu(string name, ref System.Type __result)
-    {
-        if (name != "SeneaLUI.Hud.BuildMenuView") return true;
-        __result = typeof(OtherBuildMenuView);
-        return false;
-    }
-
     [Fact]
     public void SeneaLMenuThatCannotBeHookedLeavesTheNativeTab()
     {
-        // The plug-in finds the menu by name only, so the lookup is pointed at the other version.
-        var redirect = new Harmony("t8.other-seneal");
-        redirect.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), new[] { typeof(string) }),
-            prefix: new HarmonyMethod(typeof(ModTests), nameof(FindOtherMenu)));
+        Harmony redirect = Redirect("SeneaLUI.Hud.BuildMenuView", typeof(OtherBuildMenuView));
         Loaded host;
         try
         {
