@@ -148,7 +148,7 @@ namespace ItemStandMenu
                     pixels[index] = Over(pixels[index], Color.black,
                         Mathf.Clamp01(outline + stroke + 0.5f - distance));
                     pixels[index] = Over(pixels[index], Color.black + (Color)Gold,
-                        Mathf.Clamp01(outline + 0.5f - distance));
+                        Mathf.Clamp01(stroke + 0.5f - distance));
                 }
             }
         }

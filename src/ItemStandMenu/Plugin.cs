@@ -201,7 +201,8 @@ namespace ItemStandMenu
                     if (!Attachment.Resolve(itemName)) { unregistered++; Attachment.Warn(itemName, "catalogue", "Item is not registered in ObjectDB."); continue; }
                     ItemDrop.ItemData data = drop.m_itemData;
                     if (data.m_shared.m_icons == null || data.m_variant < 0) { invalidItems++; Attachment.Warn(itemName, "catalogue", "Invalid item icon data."); continue; }
-                    Sprite icon = data.GetIcon();
+                    // A variant past the icon array leaves the icon null, so the menu renders one.
+                    Sprite icon = data.m_variant < data.m_shared.m_icons.Length ? data.GetIcon() : null;
                     string rawName = drop.m_itemData.m_shared?.m_name;
                     // The display name falls back to the prefab name when the shared name is empty
                     // or its translation comes back empty.

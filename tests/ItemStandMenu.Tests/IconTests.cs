@@ -51,6 +51,7 @@ public class IconTests
         using var host = new Loaded();
         World.AddItem("Wood", icon: Solid("Wood_icon", 4, 4, Blue));
         Object.Destroy(World.AddItem("Bare").GetComponent<ItemDrop>().m_itemData.GetIcon());
+        World.AddItem("Iconless").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new Sprite[0];
         Jotunn.Main.OnGameDataLoaded();
         Loaded.OpenTab();
 
@@ -69,6 +70,7 @@ public class IconTests
         Assert.Equal("Display", bare.m_icon.name);
         Assert.Equal("Display_H", Loaded.Button("Bare (Horizontal)").m_icon.sprite.name);
         Assert.Contains(Gold, ButtonPixels("Bare (Vertical)"));
+        Assert.Equal("Display", Loaded.Button("Iconless (Vertical)").Piece.m_icon.name);
     }
 
     [Fact]
@@ -87,9 +89,9 @@ public class IconTests
         Color32 At(Color32[] icon, int x, int y) => icon[y * 96 + x];
         // Soft edge over the icon, black outline, gold blended over black, gold core: across the
         // H's right arm and up from the V's bottom tip.
-        Color32[] profile = { new Color32(0, 0, 110, 255), Black, new Color32(177, 141, 67, 255), Gold };
-        Assert.Equal(profile, new[] { 95, 94, 93, 92 }.Select(x => At(h, x, 20)));
-        Assert.Equal(profile, new[] { 0, 1, 2, 3 }.Select(y => At(v, 81, y)));
+        Color32[] profile = { new Color32(0, 0, 110, 255), Black, Black, new Color32(175, 139, 66, 255), Gold };
+        Assert.Equal(profile, new[] { 95, 94, 93, 92, 91 }.Select(x => At(h, x, 20)));
+        Assert.Equal(profile, new[] { 0, 1, 2, 3, 4 }.Select(y => At(v, 81, y)));
         Assert.Equal(Gold, At(h, 81, 19));
         Assert.NotEqual(Gold, At(v, 81, 19));
         Assert.Equal(Blue, At(h, 81, 3));
