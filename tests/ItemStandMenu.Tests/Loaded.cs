@@ -40,6 +40,9 @@ internal sealed class Loaded : IDisposable
     /// <summary>The player's placement ghost, a private field of the game's.</summary>
     internal static GameObject Ghost => (GameObject)AccessTools.Field(typeof(Player), "m_placementGhost").GetValue(Player);
 
+    /// <summary>The item previews on the placement ghost.</summary>
+    internal static Transform[] Previews() => Ghost.GetComponentsInChildren<Transform>(true).Where(t => t.name == "ItemStand_ItemPreview").ToArray();
+
     /// <summary>Opens the Hammer menu on the Item Stands tab and returns the names it shows.</summary>
     internal static List<string> OpenTab(string search = null)
     {

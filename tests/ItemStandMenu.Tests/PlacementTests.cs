@@ -41,8 +41,6 @@ public class PlacementTests
 
     private static void SetupGhost() => AccessTools.Method(typeof(Player), "SetupPlacementGhost").Invoke(Player, null);
 
-    private static Transform[] Previews() => Loaded.Ghost.GetComponentsInChildren<Transform>(true).Where(t => t.name == "ItemStand_ItemPreview").ToArray();
-
     [Fact]
     public void TheChosenStandCostsItsMaterialsPlusTheItem()
     {
@@ -71,7 +69,7 @@ public class PlacementTests
         SetupGhost();
 
         GameObject ghost = Loaded.Ghost;
-        Transform preview = Assert.Single(Previews());
+        Transform preview = Assert.Single(Loaded.Previews());
         Assert.Same(ghost.GetComponent<ItemStand>().m_attachOther, preview.parent);
         Assert.Equal(new Vector3(2f, 2f, 6f), preview.localScale);
         Assert.Equal(new Vector3(0f, 0.05f, 0f), preview.localPosition);
@@ -155,12 +153,12 @@ public class PlacementTests
         var postfix = AccessTools.Method(typeof(PlacementGhost), "Postfix");
         Assert.Null(Loaded.Ghost.transform.Find("ItemStand_DirectionPreview"));
         postfix.Invoke(null, new object[] { Player, null });
-        Assert.Single(Previews());
+        Assert.Single(Loaded.Previews());
 
         void NoPreview(string reason)
         {
             SetupGhost();
-            Assert.Empty(Previews());
+            Assert.Empty(Loaded.Previews());
             Assert.True(host.Warned(reason), reason);
         }
         Transform attach = stand.m_attachOther;

@@ -10,11 +10,6 @@ public class SearchAndChoiceTests
 {
     private static ShortcutPiece Selected => Loaded.Player.GetSelectedPiece().GetComponent<ShortcutPiece>();
 
-    private static Mesh PreviewMesh(GameObject root)
-    {
-        return root.GetComponentsInChildren<Transform>(true).First(t => t.name == "ItemStand_ItemPreview").GetComponentInChildren<MeshFilter>(true).sharedMesh;
-    }
-
     [Fact]
     public void TypingOnTheStandTabShowsRankedMatchesFromTheTop()
     {
@@ -69,7 +64,7 @@ public class SearchAndChoiceTests
         Loaded.Button("Stone (Horizontal)").OnClick();
         Assert.Same(proxy, Loaded.Player.GetSelectedPiece());
         Assert.False(ghost);
-        Assert.Same(World.Prefabs.transform.Find("Stone/attach").GetComponent<MeshFilter>().sharedMesh, PreviewMesh(Loaded.Ghost));
+        Assert.Same(World.Prefabs.transform.Find("Stone/attach").GetComponent<MeshFilter>().sharedMesh, Loaded.Previews().First().GetComponentInChildren<MeshFilter>(true).sharedMesh);
     }
 
     [Fact]
