@@ -4,6 +4,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
+using System.Reflection.PortableExecutable;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using ItemStandMenu;
@@ -150,12 +153,22 @@ public class ModTests
     {
         using var host = new Loaded("Wood");
         // The provider is looked up when Attachment first initialises, so a fresh copy of the
-        // plug-in's assembly is loaded while the lookup is pointed at the other version.
+        // plug-in's assembly is loaded while the lookup is pointed at the other version. Harmony
+        // finds patch methods by module version id, so the copy gets its own id: with the
+        // plug-in's, later tests' patches could run the copy's methods.
+        byte[] image = System.IO.File.ReadAllBytes(typeof(Plugin).Assembly.Location);
+        using (var pe = new PEReader(new System.IO.MemoryStream(image)))
+        {
+            MetadataReader metadata = pe.GetMetadataReader();
+            int mvid = pe.PEHeaders.MetadataStartOffset + metadata.GetHeapMetadataOffset(HeapIndex.Guid)
+                + (MetadataTokens.GetHeapOffset(metadata.GetModuleDefinition().Mvid) - 1) * 16;
+            System.Guid.NewGuid().TryWriteBytes(new System.Span<byte>(image, mvid, 16));
+        }
         var fresh = new System.Runtime.Loader.AssemblyLoadContext("t12.fresh", true);
         Harmony redirect = Redirect("ItemStandAllItems.Attacher", typeof(OtherAttacher));
         try
         {
-            MethodInfo getPrefab = fresh.LoadFromAssemblyPath(typeof(Plugin).Assembly.Location)
+            MethodInfo getPrefab = fresh.LoadFromStream(new System.IO.MemoryStream(image))
                 .GetType("ItemStandMenu.Attachment").GetMethod("GetPrefab", Any);
             Assert.Null(getPrefab.Invoke(null, new object[] { new GameObject("Lamp") }));
             Assert.True(host.Warned("ItemStandAllItems / compatibility: Attachment provider method unavailable."));
