@@ -147,7 +147,7 @@ namespace ItemStandMenu
                     // Adding 0.5 and clamping fades coverage from 1 to 0 across one pixel.
                     pixels[index] = Over(pixels[index], Color.black,
                         Mathf.Clamp01(outline + stroke + 0.5f - distance));
-                    pixels[index] = Over(pixels[index], Color.black + (Color)Gold,
+                    pixels[index] = Over(pixels[index], Gold,
                         Mathf.Clamp01(stroke + 0.5f - distance));
                 }
             }

@@ -467,8 +467,7 @@ namespace ItemStandMenu
             Instance = this;
             ModQuery.Enable();
             harmony = new Harmony(PluginGuid);
-            System.Reflection.Assembly assembly = typeof(Plugin).Assembly;
-            harmony.PatchAll(assembly);
+            harmony.PatchAll(typeof(Plugin).Assembly);
             CompatibilityManager.Initialize(harmony);
             PieceManager.OnPiecesRegistered += Register;
             ItemManager.OnItemsRegisteredFejd += Register;
@@ -688,7 +687,7 @@ namespace ItemStandMenu
             var refresh = LanguageChangeField.GetValue(null) as Action;
             if (refresh == null) return;
 
-            LanguageChangeField.SetValue(null, (Action)Delegate.Remove(refresh, new Action(__instance.RefreshSearchTerm)));
+            LanguageChangeField.SetValue(null, Delegate.Remove(refresh, new Action(__instance.RefreshSearchTerm)));
         }
 
         /// <summary>
