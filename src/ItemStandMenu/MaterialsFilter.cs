@@ -16,7 +16,7 @@ namespace ItemStandMenu
             // Walks backwards so RemoveAt does not shift entries that are still to be checked.
             for (int i = resultOut.Count - 1; i >= 0; i--)
             {
-                if (resultOut[i] && resultOut[i].gameObject.name.StartsWith("ItemStandMenu_Proxy", System.StringComparison.Ordinal))
+                if (resultOut[i] && resultOut[i].gameObject.name.StartsWith(Plugin.PiecePrefix, System.StringComparison.Ordinal))
                 {
                     resultOut.RemoveAt(i);
                 }

@@ -425,7 +425,7 @@ namespace ItemStandMenu
             for (int i = results.Count - 1; i >= 0; i--)
             {
                 Piece piece = results[i];
-                if (piece && piece.gameObject.name.StartsWith("ItemStandMenu_Proxy", StringComparison.Ordinal))
+                if (piece && piece.gameObject.name.StartsWith(Plugin.PiecePrefix, StringComparison.Ordinal))
                     results.RemoveAt(i);
             }
             // While the SeneaL menu collects or counts, it gets every choice instead of the tab's.
