@@ -430,10 +430,10 @@ namespace ItemStandMenu
                 // added on top.
                 if (settings.Count > 0)
                 {
-                    var editor = settings[0];
-                    instance.transform.localPosition += editor.m_position;
-                    instance.transform.localRotation *= Quaternion.Euler(editor.m_rotation);
-                    instance.transform.localScale = Vector3.Scale(instance.transform.localScale, editor.m_scale);
+                    var orientation = settings[0];
+                    instance.transform.localPosition += orientation.m_position;
+                    instance.transform.localRotation *= Quaternion.Euler(orientation.m_rotation);
+                    instance.transform.localScale = Vector3.Scale(instance.transform.localScale, orientation.m_scale);
                 }
                 // A result with NaN, infinite or all-zero scale is discarded rather than shown.
                 if (!Attachment.ValidTransform(instance.transform))

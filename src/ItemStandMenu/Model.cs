@@ -390,7 +390,7 @@ namespace ItemStandMenu
             // two different children make the choice ambiguous and an empty list is returned.
             List<Renderer> active = new List<Renderer>();
             List<Renderer> structural = new List<Renderer>();
-            Transform structuralNamespace = null;
+            Transform structuralBranch = null;
             bool ambiguous = false;
             foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
             {
@@ -415,11 +415,11 @@ namespace ItemStandMenu
                 {
                     branch = branch.parent;
                 }
-                if (structuralNamespace && structuralNamespace != branch)
+                if (structuralBranch && structuralBranch != branch)
                 {
                     ambiguous = true;
                 }
-                structuralNamespace = branch;
+                structuralBranch = branch;
                 structural.Add(renderer);
             }
             if (active.Count > 0)
@@ -576,13 +576,13 @@ namespace ItemStandMenu
                 return;
             }
 
-            Matrix4x4 model = Matrix4x4.TRS(stand.m_attachOther.position, stand.transform.rotation, Vector3.one).inverse;
+            Matrix4x4 attachSpace = Matrix4x4.TRS(stand.m_attachOther.position, stand.transform.rotation, Vector3.one).inverse;
             // Places the reference prefab as if it stood exactly where this stand stands, then
             // expresses it in the same attach-point space as the visual.
-            Matrix4x4 paired = model * stand.transform.localToWorldMatrix * pairedPrefab.transform.worldToLocalMatrix;
+            Matrix4x4 paired = attachSpace * stand.transform.localToWorldMatrix * pairedPrefab.transform.worldToLocalMatrix;
             Bounds pairedBounds;
             Bounds visualBounds;
-            if (!TryBounds(pairedPrefab, paired, out pairedBounds) || !TryBounds(visual, model, out visualBounds))
+            if (!TryBounds(pairedPrefab, paired, out pairedBounds) || !TryBounds(visual, attachSpace, out visualBounds))
             {
                 return;
             }
@@ -660,22 +660,22 @@ namespace ItemStandMenu
                 }
 
                 Bounds local = renderer.localBounds;
-                Matrix4x4 local2World = space * renderer.transform.localToWorldMatrix;
+                Matrix4x4 localToSpace = space * renderer.transform.localToWorldMatrix;
                 for (int corner = 0; corner < 8; corner++)
                 {
                     Vector3 localPoint = local.center + Vector3.Scale(local.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1));
-                    Vector3 world = local2World.MultiplyPoint3x4(localPoint);
-                    if (float.IsNaN(world.sqrMagnitude) || float.IsInfinity(world.sqrMagnitude))
+                    Vector3 point = localToSpace.MultiplyPoint3x4(localPoint);
+                    if (float.IsNaN(point.sqrMagnitude) || float.IsInfinity(point.sqrMagnitude))
                     {
                         return false;
                     }
                     if (found)
                     {
-                        bounds.Encapsulate(world);
+                        bounds.Encapsulate(point);
                     }
                     else
                     {
-                        bounds = new Bounds(world, Vector3.zero);
+                        bounds = new Bounds(point, Vector3.zero);
                         found = true;
                     }
                 }

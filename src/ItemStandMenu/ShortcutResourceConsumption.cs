@@ -14,11 +14,11 @@ namespace ItemStandMenu
             Piece selected = __instance.GetSelectedPiece();
             // The reference check limits the swap to calls charging the shortcut's own array, so
             // other consumption passes through untouched.
-            if (ShortcutPlacement.IsShortcut(selected, out ShortcutPiece choice) && requirements == selected.m_resources)
+            if (ShortcutPlacement.IsShortcut(selected, out ShortcutPiece shortcut) && requirements == selected.m_resources)
             {
                 requirements = ShortcutPlacement.IsFreeBuild(__instance, selected)
                     ? System.Array.Empty<Piece.Requirement>()
-                    : choice.StandPiece.m_resources;
+                    : shortcut.StandPiece.m_resources;
             }
         }
     }

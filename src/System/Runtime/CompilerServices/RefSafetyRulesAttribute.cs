@@ -11,9 +11,9 @@ namespace System.Runtime.CompilerServices
         /// </summary>
         public readonly int Version;
 
-        public RefSafetyRulesAttribute(int P_0)
+        public RefSafetyRulesAttribute(int version)
         {
-            this.Version = P_0;
+            this.Version = version;
         }
     }
 }
