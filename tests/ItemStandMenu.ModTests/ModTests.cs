@@ -142,7 +142,7 @@ public class ModTests
     private static Harmony Redirect(string name, System.Type type)
     {
         otherVersion = (name, type);
-        var redirect = new Harmony("t.other-version");
+        var redirect = new Harmony("tests.other-version");
         redirect.Patch(AccessTools.Method(typeof(AccessTools), nameof(AccessTools.TypeByName), new[] { typeof(string) }),
             prefix: new HarmonyMethod(typeof(ModTests), nameof(FindOtherVersion)));
         return redirect;
@@ -164,7 +164,7 @@ public class ModTests
                 + (MetadataTokens.GetHeapOffset(metadata.GetModuleDefinition().Mvid) - 1) * 16;
             System.Guid.NewGuid().TryWriteBytes(new System.Span<byte>(image, mvid, 16));
         }
-        var fresh = new System.Runtime.Loader.AssemblyLoadContext("t12.fresh", true);
+        var fresh = new System.Runtime.Loader.AssemblyLoadContext("tests.fresh-plugin", true);
         Harmony redirect = Redirect("ItemStandAllItems.Attacher", typeof(OtherAttacher));
         try
         {
@@ -211,7 +211,7 @@ public class ModTests
 
             // Hooks that fail half-way (here: no plug-in left to subscribe) are all taken off again.
             Object.Destroy(Plugin.Instance);
-            var harmony = new Harmony("t8.seneal");
+            var harmony = new Harmony("tests.seneal");
             ItemStandMenu.SeneaLUI.TryInstall(harmony);
             Assert.True(host.Warned("SeneaL UI compatibility failed"));
             Assert.Empty(harmony.GetPatchedMethods());
